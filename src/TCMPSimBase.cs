@@ -889,6 +889,14 @@ namespace PIEngineInt
             return new DateTime(year, (int)month, (int)day, (int)hour, (int)minute, seconds, millisec);
         }
 
+        /// <summary>
+        /// Reads a date as the time server stores it, "yyyy/m/d".
+        /// </summary>
+        public DateTime Str2Date(string sDate)
+        {
+            return DateTime.ParseExact(sDate.Trim(), "yyyy/M/d", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
         //convert DateTime to TTimeValue
         public double DateTimeToJD(DateTime dateTime)
         {
