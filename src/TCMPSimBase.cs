@@ -195,10 +195,10 @@ namespace PIEngineInt
                                 // plus event name, for example "paddock.wheat.sow".
                                 // initComponentEvents splits it at the last dot when reading it
                                 // back.
-                                seqEvs.InitValue.item(1).member("event").setValue(FQNofCmpc + '.' + evc.Name);
-                                seqEvs.InitValue.item(1).member("order").setValue(evc.order);
+                                seqEvs.InitValue.item(seqEvs.InitValue.count()).member("event").setValue(FQNofCmpc + '.' + evc.Name);
+                                seqEvs.InitValue.item(seqEvs.InitValue.count()).member("order").setValue(evc.order);
                             }
-                            evc = cmpc.getEvent(j++);
+                            evc = cmpc.getEvent(++j);
                         }
                     }
                 }

@@ -143,9 +143,7 @@ namespace PIEngineInt
 
         protected void FreeDllLibrary()
         {
-            // ToInt32 throws OverflowException on a 64-bit process if the handle value does not
-            // fit in 32 bits.
-            if (FDLLHandle.ToInt32() != 0)
+            if (!FDLLHandle.Equals(IntPtr.Zero))
                 LibUnload(FDLLHandle);
             FDLLHandle = new IntPtr(0);
         }
