@@ -233,6 +233,10 @@ else
                     buffer.Append("\n");
                 }
                 timer.initFromInitSection(buffer.ToString());
+                // writeToSDML stores the simulation's dates into the time server, so they change
+                // too.
+                FStartTime = start;
+                FFinishTime = end;
             }
         }
         /// <summary>
