@@ -118,8 +118,6 @@ void _protBeginRun(unsigned int instance, const char *sdmlScript)
         p->status = SIMRUNNING;
         writeLine(p->logOn, p->logFile, "run begun: start", p->today);
     }
-    else
-        writeLine(p->logOn, p->logFile, "no readable time server in the script", 0);
 }
 
 void _protEndRun(unsigned int instance)

@@ -57,7 +57,6 @@ namespace prot_cs
             catch (Exception)
             {
                 FStatus = TSimStatus.SIMERROR;
-                writeLine(FLogOn, FLogFile, "no readable time server in the script");
             }
         }
 
