@@ -201,8 +201,9 @@ namespace PIEngineInt
         override public int getProcessingTime(ref DateTime runDate)
         {
             Double rdTD = 0;
-            // This throws a NullReferenceException if no run has ever begun, because processGroup
-            // is still null then.
+            // No run has ever begun while processGroup is still null.
+            if (processGroup == null)
+                return NOTSTARTED;
             int result = (int)processGroup.getToday(FRunInstance, ref rdTD);
             if (FRunning)
             {

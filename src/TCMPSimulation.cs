@@ -310,13 +310,15 @@ namespace PIEngineInt
         }
 
         /// <summary>
-        /// The engine is queried even when FRunning is false, so the library must still be loaded;
-        /// after a finish has freed it, the delegate calls into unloaded code. Julian day 0 or less
-        /// leaves runDate unchanged.
+        /// The engine is queried even when FRunning is false, as long as the library is loaded;
+        /// before any run and after a finish or termination has freed it, NOTSTARTED is returned.
+        /// Julian day 0 or less leaves runDate unchanged.
         /// </summary>
         override public int getProcessingTime(ref DateTime runDate)
         {
             Double rdTD = 0;
+            if (FDLLHandle.Equals(IntPtr.Zero))
+                return NOTSTARTED;
             int result = fpProtGetToday(FRunInstance, ref rdTD);
             if (FRunning)
             {

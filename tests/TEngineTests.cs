@@ -32,6 +32,8 @@ namespace PIEngineInt.Tests
             string log = Path.GetTempFileName();
             string trace = Path.GetTempFileName();
             File.Delete("script.xml");
+            DateTime today = DateTime.MinValue;
+            Assert.Equal(TCMPSimBase.NOTSTARTED, sim.getProcessingTime(ref today));
             sim.createFromSDML(TSimulationTests.DemoSDML(), true);
             sim.configLog(log, true);
             sim.configTracing(trace, true, false, false, false, false, 0, 0);
@@ -41,6 +43,7 @@ namespace PIEngineInt.Tests
             int status = -1;
             List<DateTime> dates = pollToEnd(sim, ref status);
             Assert.Equal(TCMPSimBase.FINISHED, status);
+            Assert.NotEqual(TCMPSimBase.STARTED, sim.getProcessingTime(ref today));
             Assert.Equal(5, dates.Count);
             Assert.Equal(new DateTime(2000, 1, 5), dates[0]);
             Assert.Equal(new DateTime(2000, 1, 9), dates[4]);
@@ -51,7 +54,6 @@ namespace PIEngineInt.Tests
 
             // a given script, terminated mid-run
             Assert.True(sim.beginProcessing(File.ReadAllText("script.xml"), false));
-            DateTime today = DateTime.MinValue;
             Assert.Equal(TCMPSimBase.STARTED, sim.getProcessingTime(ref today));
             Assert.True(sim.terminateProcessing());
             Assert.False(sim.Running);
