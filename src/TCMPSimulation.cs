@@ -215,9 +215,8 @@ namespace PIEngineInt
 
             if (!FRunning)
             {
-                // FRunning is set before the engine calls. If any of them throws, the object stays
-                // marked as running, and a later terminateProcessing will call into the engine.
-                FRunning = true;
+                // FRunning is set after the engine calls, so if any of them throws (no library, a
+                // missing export), the object is not left marked as running.
                 // A nonzero FRunInstance is reused rather than recreated. terminateProcessing and
                 // the finishing branch of getProcessingTime reset it to zero.
                 if (FRunInstance == 0)
@@ -245,6 +244,7 @@ namespace PIEngineInt
 
                 fpProtBeginRun(FRunInstance, sdmlScript);
 
+                FRunning = true;
                 Result = true;
             }
             return Result;
@@ -262,7 +262,6 @@ namespace PIEngineInt
 
             if (!FRunning)
             {
-                FRunning = true;
                 if (FRunInstance == 0)
                 {
                     FRunInstance = fpProtCreateProcess();
@@ -284,6 +283,7 @@ namespace PIEngineInt
 
                 fpProtBeginRun(FRunInstance, script);
 
+                FRunning = true;
                 Result = true;
             }
             return Result;
