@@ -240,15 +240,14 @@ else
             }
         }
         /// <summary>
-        /// Unlike UpdateTimeUnit, this does not check for a missing time server, so one raises a
-        /// NullReferenceException. FStartTime is updated even when the property is absent.
+        /// FStartTime is updated even when the time server or its property is absent.
         /// </summary>
         public void UpdateTimeStartValue(System.DateTime start)
         {
             TCMPCompBase timer = getFirstCompByClassName("time server");
             TCompProperty prop = null;
-            String text = timer.InitText;
-            prop = timer.getPropertyByName("start");
+            String text = timer?.InitText;
+            prop = timer?.getPropertyByName("start");
             if (prop != null)
             {
                 // ToShortDateString follows the current culture, so the stored text varies by
@@ -259,13 +258,13 @@ else
             FStartTime = start;
         }
         /// <summary>
-        /// Also does not check for a missing time server. FFinishTime is always updated.
+        /// FFinishTime is always updated, even when the time server is absent.
         /// </summary>
         public void UpdateTimeFinishValue(System.DateTime finish)
         {
             TCMPCompBase timer = getFirstCompByClassName("time server");
             TCompProperty prop = null;
-            prop = timer.getPropertyByName("finish");
+            prop = timer?.getPropertyByName("finish");
             if (prop != null)
             {
                 prop.InitValue.setValue(finish.ToShortDateString());
@@ -321,9 +320,10 @@ else
             UpdateOutputFile(catchment, sClassName, "dbname");
         }
         /// <summary>
-        /// Inserts "_" plus the catchment before the first dot. For example, "run.out" with
-        /// catchment "c1" becomes "run_c1.out". Anything after a second dot is dropped, so "a.b.c"
-        /// becomes "a_c1.b". Each call appends again; it does not replace an earlier suffix.
+        /// Inserts "_" plus the catchment before the first dot of the file name. For example,
+        /// "run.out" with catchment "c1" becomes "run_c1.out", "a.b.c" becomes "a_c1.b.c", and a
+        /// dotted folder stays as it is. Each call appends again; it does not replace an earlier
+        /// suffix.
         /// </summary>
         public void UpdateOutputFile(String catchment, String sClassName, String sProperty)
         {
@@ -339,7 +339,8 @@ else
                     String newValue = "";
                     if (result.Length >= 2)
                     {
-                        newValue = result[0] + "_" + catchment + "." + result[1];
+                        int dot = value.IndexOf('.', value.Length - Path.GetFileName(value).Length);
+                        newValue = (dot < 0) ? value + "_" + catchment : value.Insert(dot, "_" + catchment);
                     }
                     else if (result.Length == 1)
                     {

@@ -55,7 +55,8 @@ namespace PIEngineInt.Tests
             sim.UpdateSimStartEnd(new DateTime(2010, 3, 5), new DateTime(2010, 4, 6), "day", 1);
             sim.UpdateTimeUnit("day");
             sim.UpdateTimeStep(1);
-            Assert.Throws<NullReferenceException>(() => sim.UpdateTimeStartValue(new DateTime(2010, 3, 5)));
+            sim.UpdateTimeStartValue(new DateTime(2010, 3, 5));
+            sim.UpdateTimeFinishValue(new DateTime(2010, 4, 6));
             Assert.Equal("<simulation name=\"s\"><sdmlversion>1.0</sdmlversion></simulation>", sim.writeToSDML(false, false, false, false));
         }
     }
