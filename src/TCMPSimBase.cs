@@ -271,7 +271,7 @@ namespace PIEngineInt
             //if we have subcomponents then write them inside the comp string...
             for (int i = 0; i < childComps.Count; i++)
             {
-                c2 = (TCMPCompBase)childComps[i];
+                c2 = childComps[i];
 
                 // Children are rendered first and handed to the parent's writeToSDML, so each
                 // child appears inside its parent's element.
@@ -349,7 +349,6 @@ namespace PIEngineInt
                 if (seqEvs != null)
                 {
                     string FQName;
-                    string unqName;
                     UInt32 ordervalue;
                     TCMPCompBase comp;
                     for (UInt32 i = 1; i <= seqEvs.InitValue.count(); i++)
