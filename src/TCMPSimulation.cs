@@ -1,5 +1,4 @@
 using System;
-using System.CodeDom;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -77,7 +76,7 @@ namespace PIEngineInt
                     throw new ApplicationException("Unable to find " + FDLLName);
                 }
             }
-            FDLLHandle = new IntPtr(0);
+            FDLLHandle = IntPtr.Zero;
         }
 
         /// <summary>
@@ -145,7 +144,7 @@ namespace PIEngineInt
         {
             if (!FDLLHandle.Equals(IntPtr.Zero))
                 LibUnload(FDLLHandle);
-            FDLLHandle = new IntPtr(0);
+            FDLLHandle = IntPtr.Zero;
         }
 
         protected override TCMPCompBase newComponent(String executable, TCMPCompBase parent)
