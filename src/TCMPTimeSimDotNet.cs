@@ -23,20 +23,20 @@ namespace PIEngineInt
             // need to check whether the xercesLib.dll is being loaded.
             AppDomain loAppDomain = AppDomain.CurrentDomain;
             Assembly[] aoAssemblys = loAppDomain.GetAssemblies();
-            Boolean loadXerces = false;
+            Boolean xercesLoaded = false;
             Assembly timeAssembly = null;
             foreach (Assembly loAssembly in aoAssemblys)
             {
                 if (loAssembly.ManifestModule.Name.ToLower().Equals("xerceslib.dll"))
                 {
-                    loadXerces = true;
+                    xercesLoaded = true;
                 }
                 if (loAssembly.ManifestModule.Name.ToLower().Equals("ausfarmtime.dll"))
                 {
                     timeAssembly = loAssembly;
                 }
             }
-            if (!loadXerces)
+            if (!xercesLoaded)
             {
                 if (timeAssembly == null)
                 {
@@ -167,24 +167,24 @@ namespace PIEngineInt
                         if (line.ToLower().Contains("<val>") 
                             && line.ToLower().Contains("</val>"))
                         {
-System.DateTime now = System.DateTime.Now;
-if (readyToSetFinish)
-{
-	now = end;
-}
-else
-{
-	now = start;
-}
+                            System.DateTime date;
+                            if (readyToSetFinish)
+                            {
+                                date = end;
+                            }
+                            else
+                            {
+                                date = start;
+                            }
 
                             // The replacement drops any indentation and attributes from the
                             // original value line.
                             buffer.Append("<val>");
-                            buffer.Append(now.Year);
+                            buffer.Append(date.Year);
                             buffer.Append("/");
-                            buffer.Append(now.Month);
+                            buffer.Append(date.Month);
                             buffer.Append("/");
-                            buffer.Append(now.Day);
+                            buffer.Append(date.Day);
                             buffer.Append("</val>");
                             readyToSetStart = false;
                             readyToSetFinish = false;
