@@ -246,14 +246,12 @@ namespace PIEngineInt
         {
             TCMPCompBase timer = getFirstCompByClassName("time server");
             TCompProperty prop = null;
-            String text = timer?.InitText;
             prop = timer?.getPropertyByName("start");
             if (prop != null)
             {
                 // ToShortDateString follows the current culture, so the stored text varies by
                 // locale.
                 prop.InitValue.setValue(start.ToShortDateString());
-                FStartTime = start;
             }
             FStartTime = start;
         }
